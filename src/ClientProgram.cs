@@ -77,6 +77,8 @@ namespace PelreRio
             if (!full.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) return false;
             string dir = Path.GetDirectoryName(full) ?? "";
             string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            // Mono reports no Windows folder; there C:\Windows stands for it.
+            if (windows.Length == 0) windows = Path.GetDirectoryName(Path.GetFullPath(@"C:\Windows\x"));
             // Files anywhere under the Windows folder are never deletable.
             if (dir.StartsWith(windows, StringComparison.OrdinalIgnoreCase)) return false;
             // Running copy inside install folder is safe, not a download file.

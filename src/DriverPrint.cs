@@ -44,7 +44,7 @@ static class DriverPrint
         var r = AiTools.RunPowerShell(
               "$ports = @('" + list + "') + @(Get-PrinterPort | Where-Object PrinterHostAddress -eq '" + list + "' | ForEach-Object Name)\r\n"
             + "Get-Printer | Where-Object { $ports -contains $_.PortName } | Sort-Object { $_.DriverName -like 'Generic*' } | "
-            + "Select-Object -First 1 -ExpandProperty Name", redact: false)
+            + "Select-Object -First 1 -ExpandProperty Name", false)
             .Replace("\r", "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         // Only an "exit 0" line followed by a queue name counts; anything else gives null.
         return r.Length >= 2 && r[0] == "exit 0" ? r[1] : null;
