@@ -1,9 +1,15 @@
 #!/usr/bin/env bash
-# Builds and starts the program with its stand-ins, under xvfb-run when no display is set.
+# Builds and starts the program with its stand-ins (the relay on 127.0.0.1:$AITECH_PORT, default
+# 5071), under xvfb-run when no display is set. The program runs in .work/.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 source scripts/setup.sh
-dotnet build src -v q -nologo
+for p in src stubs/Relay examples/Technician; do dotnet build "$p" -v q -nologo >/dev/null; done
+port=${AITECH_PORT:-5071}
+dotnet stubs/Relay/bin/Debug/net10.0/Relay.dll --urls "http://127.0.0.1:$port" &
+relay=$!
+trap 'kill $relay' EXIT
+export AITECH_RELAY="http://127.0.0.1:$port" PATH="$PWD/stubs/bin:$PATH"
 mkdir -p .work && cd .work
 app=(mono ../src/bin/Debug/net48/AiTechnicianClient.exe "$@")
-if [ -z "${DISPLAY:-}" ]; then exec xvfb-run -a "${app[@]}"; else exec "${app[@]}"; fi
+if [ -z "${DISPLAY:-}" ]; then xvfb-run -a "${app[@]}"; else "${app[@]}"; fi

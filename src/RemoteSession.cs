@@ -18,7 +18,7 @@ namespace PelreRio;
 
 internal sealed class RemoteSession : IDisposable
 {
-    public const string BaseUrl = "https://support-relay.example";
+    public static readonly string BaseUrl = Environment.GetEnvironmentVariable("AITECH_RELAY") ?? "https://support-relay.example";
     /// <summary>
     /// The 30 s limit applies to every Post, including the join that is timed below.
     /// </summary>
@@ -213,7 +213,7 @@ internal sealed class RemoteSession : IDisposable
         ws.Options.SetRequestHeader("X-Session-Token", token!);
         // Lets a failed connect report the real HTTP status.
         ws.Options.CollectHttpResponseDetails = true;
-        var url = new Uri(BaseUrl.Replace("https://", "wss://") + "/session/" + Code + "/ws");
+        var url = new Uri(BaseUrl.Replace("https://", "wss://").Replace("http://", "ws://") + "/session/" + Code + "/ws");
         using (var limit = CancellationTokenSource.CreateLinkedTokenSource(cancel.Token))
         {
             // The token is linked to `cancel`, so Dispose also aborts a connect in progress.

@@ -1,0 +1,88 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Windows.Forms;
+using PelreRio;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AiTechnicianClient.Tests;
+
+/// <summary>The relay stand-in on a free loopback port (AITECH_RELAY points the program at it), the stand-ins of
+/// stubs/bin on PATH, and one UI thread for the program's windows.</summary>
+public sealed class Harness : IDisposable
+{
+    public const string Passcode = "test-passcode";
+    public static readonly string Root = FindRoot();
+    readonly Process relay;
+    readonly Control ui;
+
+    public Harness()
+    {
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        int port = FreePort();
+        var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(Root, "stubs/Relay/bin/Debug/net10.0/Relay.dll")}\" --urls http://127.0.0.1:{port}") { UseShellExecute = false };
+        psi.EnvironmentVariables["AITECH_PASSCODE"] = Passcode;
+        psi.EnvironmentVariables["AITECH_GRACE_SECONDS"] = "3";
+        relay = Process.Start(psi)!;
+        Environment.SetEnvironmentVariable("AITECH_RELAY", "http://127.0.0.1:" + port);
+        Until(() => { try { using var c = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } }, 30000);
+
+        Control? made = null;
+        var ready = new ManualResetEventSlim();
+        var thread = new Thread(() => { made = new Control(); made.CreateControl(); _ = made.Handle; ready.Set(); Application.Run(); });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.IsBackground = true;
+        thread.Start();
+        ready.Wait();
+        ui = made!;
+    }
+
+    static string FindRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent!;
+        return dir.FullName;
+    }
+
+    public static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    public static void Until(Func<bool> done, int ms = 15000, string what = "")
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(ms);
+        while (!done()) { Assert.True(DateTime.UtcNow < end, "timed out " + what); Thread.Sleep(50); }
+    }
+
+    public T OnUi<T>(Func<T> f) => (T)ui.Invoke(f);
+
+    /// <summary>The program's window as ClientProgram opens it, once its session has its code.</summary>
+    internal ClientForm OpenClient(string work)
+    {
+        var form = OnUi(() => { var f = new ClientForm("AiTechnicianClient.exe", work); f.Show(); return f; });
+        Until(() => Session(form)?.Code != null);
+        return form;
+    }
+
+    internal static RemoteSession? Session(ClientForm form)
+        => (RemoteSession?)typeof(ClientForm).GetField("session", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(form);
+
+    internal static Task<RemoteSession> Join(string? code, string passcode = Passcode)
+        => RemoteSession.JoinTechnician(code, "tech@example.com", passcode, "test");
+
+    public void Dispose()
+    {
+        try { relay.Kill(); } catch (InvalidOperationException) { }
+        relay.Dispose();
+    }
+}
+
+[CollectionDefinition("harness")]
+public class HarnessCollection : ICollectionFixture<Harness> { }
