@@ -10,5 +10,3 @@ if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
-# Backslash paths stay file names under Mono (the app's C:\ folders).
-export MONO_IOMAP=all

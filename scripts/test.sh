@@ -3,5 +3,5 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 source scripts/setup.sh
-for p in src stubs/Relay examples/Technician; do dotnet build "$p" -v q -nologo; done
+for p in src stubs/Relay stubs/Printer examples/Technician; do dotnet build "$p" -v q -nologo; done
 xvfb-run -a dotnet test tests -nologo

@@ -17,6 +17,12 @@ public sealed class Harness : IDisposable
     public static readonly string Root = FindRoot();
     readonly Process relay;
     readonly Control ui;
+    Process? printer;
+    ClientForm? customer;
+    RemoteSession? tech;
+    /// <summary>The printer stand-in's folder: received.bin holds every byte it got, and the fonts it stored.</summary>
+    public readonly string PrinterDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "printer-" + Guid.NewGuid().ToString("N"))).FullName;
+    public const string Printer = "tcp://127.0.0.1:9100";
 
     public Harness()
     {
@@ -27,7 +33,7 @@ public sealed class Harness : IDisposable
         psi.EnvironmentVariables["AITECH_GRACE_SECONDS"] = "3";
         relay = Process.Start(psi)!;
         Environment.SetEnvironmentVariable("AITECH_RELAY", "http://127.0.0.1:" + port);
-        Until(() => { try { using var c = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } }, 30000);
+        Until(() => Answers(port), 30000);
 
         Control? made = null;
         var ready = new ManualResetEventSlim();
@@ -37,6 +43,40 @@ public sealed class Harness : IDisposable
         thread.Start();
         ready.Wait();
         ui = made!;
+    }
+
+    /// <summary>Starts the printer stand-in on 127.0.0.1:9100, or turns it off and on again.</summary>
+    public void StartPrinter()
+    {
+        if (printer != null) { try { printer.Kill(); } catch (InvalidOperationException) { } printer.WaitForExit(); printer.Dispose(); }
+        Assert.False(Answers(9100), "something else listens on 127.0.0.1:9100");
+        printer = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(Root, "stubs/Printer/bin/Debug/net10.0/Printer.dll")}\" --dir \"{PrinterDir}\"")
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        printer.BeginOutputReadLine();
+        Until(() => Answers(9100), 30000);
+    }
+
+    static bool Answers(int port)
+    {
+        try { using var c = new TcpClient("127.0.0.1", port); return true; }
+        catch (SocketException) { return false; }
+    }
+
+    public byte[] Received() => File.Exists(Path.Combine(PrinterDir, "received.bin")) ? File.ReadAllBytes(Path.Combine(PrinterDir, "received.bin")) : [];
+
+    /// <summary>One command through a technician's call to the program's window, started on first use, with the
+    /// printer stand-in running.</summary>
+    public async Task<string> Command(string op, params string[] pairs)
+    {
+        if (printer == null) StartPrinter();
+        if (customer == null)
+        {
+            customer = OpenClient(Path.Combine(ClientProgram.Root, "run"));
+            tech = await Join(Session(customer)!.Code);
+        }
+        var args = new Dictionary<string, string>();
+        for (int i = 0; i < pairs.Length; i += 2) args[pairs[i]] = pairs[i + 1];
+        return await tech!.Command(op, args, 60000);
     }
 
     static string FindRoot()
@@ -79,8 +119,11 @@ public sealed class Harness : IDisposable
 
     public void Dispose()
     {
-        try { relay.Kill(); } catch (InvalidOperationException) { }
-        relay.Dispose();
+        foreach (var p in new[] { relay, printer })
+        {
+            try { p?.Kill(); } catch (InvalidOperationException) { }
+            p?.Dispose();
+        }
     }
 }
 
