@@ -13,6 +13,6 @@ dotnet stubs/Printer/bin/Debug/net10.0/Printer.dll --dir .work/printer &
 printer=$!
 trap 'kill $relay $printer' EXIT
 export AITECH_RELAY="http://127.0.0.1:$port" PATH="$PWD/stubs/bin:$PATH"
-mkdir -p .work && cd .work
+mkdir -p .work && lay_hosts .work && cd .work
 app=(mono ../src/bin/Debug/net48/AiTechnicianClient.exe "$@")
 if [ -z "${DISPLAY:-}" ]; then xvfb-run -a "${app[@]}"; else "${app[@]}"; fi

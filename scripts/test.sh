@@ -3,5 +3,6 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 source scripts/setup.sh
-for p in src stubs/Relay stubs/Printer examples/Technician; do dotnet build "$p" -v q -nologo; done
-xvfb-run -a dotnet test tests -nologo
+for p in stubs/Relay stubs/Printer examples/Technician tests; do dotnet build "$p" -v q -nologo; done
+lay_hosts tests/bin/Debug/net48
+xvfb-run -a dotnet test tests -nologo --no-build
