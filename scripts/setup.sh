@@ -1,15 +1,26 @@
 #!/usr/bin/env bash
-# Installs what the build, the tests and the start need: Debian's Mono, libgdiplus, Xvfb and
-# poppler-utils, and PowerShell 7 (NuGet's tool, in .tools/). Sourced by test.sh and start.sh.
+# Installs what the build, the tests and the start need: Debian's Mono, libgdiplus, Xvfb,
+# poppler-utils and CUPS, and PowerShell 7 (NuGet's tool, in .tools/); starts CUPS with the label
+# printer's queue and builds the winspool stand-in. Sourced by test.sh and start.sh.
 set -euo pipefail
 need=()
-for p in mono-devel libgdiplus xvfb xauth poppler-utils; do
+for p in mono-devel libgdiplus xvfb xauth poppler-utils cups cups-client libcups2-dev gcc; do
   dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
 done
 if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends "${need[@]}" >/dev/null
 fi
+# CUPS stands in for the Windows spooler: a raw queue whose device is the printer stand-in.
+lpstat -r >/dev/null 2>&1 || { cupsd; sleep 1; }
+lpstat -v Label_Printer >/dev/null 2>&1 ||
+  lpadmin -p Label_Printer -E -v socket://127.0.0.1:9100 -m raw -o printer-error-policy=retry-job 2>/dev/null
+mkdir -p stubs/winspool/bin
+gcc -shared -fPIC -O2 -o stubs/winspool/bin/libwinspool.drv.so stubs/winspool/winspool.c -lcups
+# Mono finds winspool.drv as libwinspool.drv.so on the library path; PowerShell finds the
+# PrintManagement stand-in on PSModulePath.
+export LD_LIBRARY_PATH="$PWD/stubs/winspool/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export PSModulePath="$PWD/stubs/PowerShell"
 [ -x .tools/pwsh ] || dotnet tool install PowerShell --version 7.6.10 --tool-path .tools >/dev/null
 
 # Lays the host stand-ins where the program looks for them under Mono, in its working folder $1:

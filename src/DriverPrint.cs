@@ -46,6 +46,8 @@ static class DriverPrint
             + "Get-Printer | Where-Object { $ports -contains $_.PortName } | Sort-Object { $_.DriverName -like 'Generic*' } | "
             + "Select-Object -First 1 -ExpandProperty Name", false)
             .Replace("\r", "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        // PowerShell 7's note, when it stands in for Windows PowerShell, comes before the exit line.
+        if (r.Length > 0 && r[0].StartsWith("[PowerShell 7")) r = r.Skip(1).ToArray();
         // Only an "exit 0" line followed by a queue name counts; anything else gives null.
         return r.Length >= 2 && r[0] == "exit 0" ? r[1] : null;
     }

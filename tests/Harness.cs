@@ -26,6 +26,8 @@ public sealed class Harness : IDisposable
 
     public Harness()
     {
+        // Mono keeps the registry in files; the tests get their own.
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Directory.CreateDirectory(Path.Combine(PrinterDir, "registry")).FullName);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         int port = FreePort();
         var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(Root, "stubs/Relay/bin/Debug/net10.0/Relay.dll")}\" --urls http://127.0.0.1:{port}") { UseShellExecute = false };

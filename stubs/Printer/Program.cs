@@ -1,8 +1,8 @@
 // Stand-in for a label printer on TCP (default 127.0.0.1:9100) that answers as one: CPL status and
 // SHOW queries, getvar blocks from the VARIABLEs it holds (set ones change), `!S~` font files
 // answered by a ready R00000 once they have arrived, `!QIB` makes it stream status unasked until it
-// is restarted; ZPL ~HS/~HI, EPL UQ. Everything it receives is appended to received.bin in its folder
-// and each print job or command is logged on standard output.
+// is restarted; ZPL ~HS/~HI, EPL UQ. Everything it receives is appended to received.bin in its folder,
+// and each connection's job (its size and start) is logged on standard output.
 //   Printer [--bind ADDRESS] [--port 9100] [--web PORT] [--dir FOLDER]
 using System.Net;
 using System.Net.Sockets;
@@ -41,8 +41,10 @@ sealed class LabelPrinter(string dir)
         var stream = c.GetStream();
         var pending = new List<byte>();
         string? font = null;            // the font file being received
+        long total = 0;
         var fontData = new List<byte>();
         var buf = new byte[65536];
+        var first = new List<byte>();   // the start of what this connection sent, for the log
         var said = Task.CompletedTask;
         using var talk = new CancellationTokenSource();
         void Say(string text)
@@ -74,6 +76,8 @@ sealed class LabelPrinter(string dir)
                 int n = read.Result;
                 if (n == 0) break;
                 lock (gate) using (var f = new FileStream(Path.Combine(dir, "received.bin"), FileMode.Append)) f.Write(buf, 0, n);
+                total += n;
+                if (first.Count < 60) first.AddRange(buf.Take(Math.Min(n, 60 - first.Count)));
                 if (font != null) { fontData.AddRange(buf.Take(n)); continue; }
                 pending.AddRange(buf.Take(n));
                 // Whole lines only: a line ends at CR or LF.
@@ -95,13 +99,14 @@ sealed class LabelPrinter(string dir)
         }
         catch (Exception e) when (e is IOException or AggregateException) { }
         talk.Cancel();
+        if (total > 0)
+            Console.WriteLine($"job of {total} bytes: " + string.Concat(Latin1.GetString(first.ToArray()).Select(ch => ch is >= ' ' and <= '~' ? ch : '.')));
     }
 
     // One command line; a getvar block's header and END need no answer of their own.
     string Answer(string line)
     {
         string upper = line.ToUpperInvariant();
-        Console.WriteLine("command " + line);
         if (upper is "! 0 0 0 0" or "!! 0 0 0 0" or "END") return "";
         string[] t = upper.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (t[0] is "VARIABLE" or "V" && t.Length >= 3)
