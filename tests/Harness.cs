@@ -66,11 +66,11 @@ public sealed class Harness : IDisposable
 
     public byte[] Received() => File.Exists(Path.Combine(PrinterDir, "received.bin")) ? File.ReadAllBytes(Path.Combine(PrinterDir, "received.bin")) : [];
 
-    /// <summary>One command through a technician's call to the program's window, started on first use, with the
-    /// printer stand-in running.</summary>
+    /// <summary>One command through a technician's call to the program's window, started on first use.</summary>
+    public void EnsurePrinter() { if (printer == null) StartPrinter(); }
+
     public async Task<string> Command(string op, params string[] pairs)
     {
-        if (printer == null) StartPrinter();
         if (customer == null)
         {
             customer = OpenClient(Path.Combine(ClientProgram.Root, "run"));

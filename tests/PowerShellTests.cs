@@ -5,8 +5,12 @@ using Xunit;
 namespace AiTechnicianClient.Tests;
 
 [Collection("harness")]
-public class PowerShellTests(Harness h)
+public class PowerShellTests
 {
+    readonly Harness h;
+
+    public PowerShellTests(Harness harness) { h = harness; h.EnsurePrinter(); }
+
     const string Note = "[PowerShell 7, Windows PowerShell is missing on this PC]\r\n";
 
     [Fact]

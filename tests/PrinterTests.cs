@@ -5,8 +5,12 @@ using Xunit;
 namespace AiTechnicianClient.Tests;
 
 [Collection("harness")]
-public class PrinterTests(Harness h)
+public class PrinterTests
 {
+    readonly Harness h;
+
+    public PrinterTests(Harness harness) { h = harness; h.EnsurePrinter(); }
+
     const string P = Harness.Printer;
 
     [Fact]

@@ -7,8 +7,12 @@ using Xunit;
 namespace AiTechnicianClient.Tests;
 
 [Collection("harness")]
-public class PrintingTests(Harness h)
+public class PrintingTests
 {
+    readonly Harness h;
+
+    public PrintingTests(Harness harness) { h = harness; h.EnsurePrinter(); }
+
     const string Queue = "Label_Printer";
 
     // A PDF of blank 4 x 6 inch pages.

@@ -3,6 +3,7 @@
 // answered by a ready R00000 once they have arrived, `!QIB` makes it stream status unasked until it
 // is restarted; ZPL ~HS/~HI, EPL UQ. Everything it receives is appended to received.bin in its folder,
 // and each connection's job (its size and start) is logged on standard output.
+// With --web it also serves a web page whose title names the printer.
 //   Printer [--bind ADDRESS] [--port 9100] [--web PORT] [--dir FOLDER]
 using System.Net;
 using System.Net.Sockets;
@@ -16,6 +17,23 @@ var raw = new TcpListener(bind, int.Parse(Option("--port", "9100")));
 raw.Start();
 Console.WriteLine($"printer stand-in on {raw.LocalEndpoint}, folder {dir}");
 _ = Task.Run(async () => { while (true) { var c = await raw.AcceptTcpClientAsync(); _ = Task.Run(() => printer.Serve(c)); } });
+// Its web page, which names the printer in its title.
+if (Option("--web", "") is { Length: > 0 } web)
+{
+    var page = new TcpListener(bind, int.Parse(web));
+    page.Start();
+    _ = Task.Run(async () =>
+    {
+        while (true)
+        {
+            using var c = await page.AcceptTcpClientAsync();
+            var s = c.GetStream();
+            await s.ReadAsync(new byte[4096]);
+            await s.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nConnection: close\r\n\r\n"
+                + "<html><head><title>Cognitive DLX label printer</title></head><body>Ready</body></html>"));
+        }
+    });
+}
 await Task.Delay(Timeout.Infinite);
 
 sealed class LabelPrinter(string dir)
