@@ -24,12 +24,16 @@ export PSModulePath="$PWD/stubs/PowerShell"
 [ -x .tools/pwsh ] || dotnet tool install PowerShell --version 7.6.10 --tool-path .tools >/dev/null
 
 # Lays the host stand-ins where the program looks for them under Mono, in its working folder $1:
-# File.Exists wants PowerShell\7\pwsh.exe as one name, Process.Start runs PowerShell/7/pwsh.exe.
+# File.Exists wants PowerShell\7\pwsh.exe as one name, Process.Start runs PowerShell/7/pwsh.exe
+# (likewise RustDesk\rustdesk.exe).
 lay_hosts() {
   local p
-  for p in 'PowerShell\7\pwsh.exe' PowerShell/7/pwsh.exe; do
+  for p in 'PowerShell\7\pwsh.exe' PowerShell/7/pwsh.exe 'RustDesk\rustdesk.exe' RustDesk/rustdesk.exe; do
     mkdir -p "$1/$(dirname "$p")"
-    printf '#!/bin/sh\nNO_COLOR=1 exec "%s" "$@"\n' "$PWD/.tools/pwsh" > "$1/$p"
+    case "$p" in
+      PowerShell*) printf '#!/bin/sh\nNO_COLOR=1 exec "%s" "$@"\n' "$PWD/.tools/pwsh" ;;
+      *) printf '#!/bin/sh\nexec "%s" "$@"\n' "$PWD/stubs/bin/rustdesk" ;;
+    esac > "$1/$p"
     chmod +x "$1/$p"
   done
 }
