@@ -3,14 +3,18 @@
 # poppler-utils and CUPS, and PowerShell 7 (NuGet's tool, in .tools/); starts CUPS with the label
 # printer's queue and builds the winspool stand-in. Sourced by test.sh and start.sh.
 set -euo pipefail
-need=()
-for p in mono-devel libgdiplus xvfb xauth poppler-utils cups cups-client libcups2-dev gcc; do
-  dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
-done
-if [ ${#need[@]} -gt 0 ]; then
-  apt-get update -qq
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends "${need[@]}" >/dev/null
-fi
+updated=
+# Installs the packages given that are missing; the flags given before them go to apt-get.
+install() {
+  local p flags=() need=()
+  for p in "$@"; do case "$p" in -*) flags+=("$p") ;; *) dpkg -s "$p" >/dev/null 2>&1 || need+=("$p") ;; esac; done
+  [ ${#need[@]} -gt 0 ] || return 0
+  [ -n "$updated" ] || { apt-get update -qq; updated=1; }
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${flags[@]}" "${need[@]}" >/dev/null
+}
+# Xvfb wants the fonts its recommended packages bring; CUPS needs none of its own.
+install mono-devel libgdiplus xvfb xauth poppler-utils
+install --no-install-recommends cups cups-client libcups2-dev gcc
 # CUPS stands in for the Windows spooler: a raw queue whose device is the printer stand-in.
 lpstat -r >/dev/null 2>&1 || { cupsd; sleep 1; }
 lpstat -v Label_Printer >/dev/null 2>&1 ||
