@@ -18,6 +18,7 @@ namespace PelreRio
     {
         private static readonly Color Card = Color.FromArgb(13, 27, 42);
         private static readonly Color Soft = Color.FromArgb(170, 180, 192); // the status line
+        private const string Connected = "Connected. Keep this window open.";
 
         private readonly string exePath, work;
         private readonly Label code, status;
@@ -60,11 +61,11 @@ namespace PelreRio
             {
                 session = await RemoteSession.StartCustomer();
                 code.Text = session.Code;
-                status.Text = "Connected. Keep this window open.";
+                status.Text = Connected;
                 session.OnlineChanged += up => OnUi(() =>
                 {
                     code.Text = up ? session.Code : "······";
-                    status.Text = up ? "Connected. Keep this window open." : "Reconnecting...";
+                    status.Text = up ? Connected : "Reconnecting...";
                 });
                 session.OnMessage += Received;
                 SendLog.Attach(session);
