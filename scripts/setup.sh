@@ -16,7 +16,8 @@ install() {
 install mono-devel libgdiplus xvfb xauth poppler-utils
 install --no-install-recommends cups cups-client libcups2-dev gcc
 # CUPS stands in for the Windows spooler: a raw queue whose device is the printer stand-in.
-lpstat -r >/dev/null 2>&1 || { cupsd; sleep 1; }
+cups_up() { [[ "$(LC_ALL=C lpstat -r 2>/dev/null)" == *"is running"* ]]; }
+cups_up || { cupsd; for _ in 1 2 3 4 5 6 7 8 9 10; do cups_up && break; sleep 0.5; done; }
 lpstat -v Label_Printer >/dev/null 2>&1 ||
   lpadmin -p Label_Printer -E -v socket://127.0.0.1:9100 -m raw -o printer-error-policy=retry-job 2>/dev/null
 mkdir -p stubs/winspool/bin
