@@ -28,10 +28,5 @@ public class SelfCheckTests
     public void FilePrintCheckPasses() => Assert.Equal(0, FilePrint.Check());
 
     [Fact]
-    public void DriverPrintKeyAndPort()
-    {
-        Assert.Equal(@"SYSTEM\CurrentControlSet\Control\DeviceClasses\{28d78fad-5a12-11d1-ae5b-0000f803a8c2}\##?#usb#vid_1840&pid_0100#l214950545#{28d78fad-5a12-11d1-ae5b-0000f803a8c2}\#\Device Parameters",
-            DriverPrint.KeyOf(@"\\?\usb#vid_1840&pid_0100#l214950545#{28d78fad-5a12-11d1-ae5b-0000f803a8c2}"));
-        Assert.Equal("192.168.1.117", DriverPrint.PortOf("tcp://192.168.1.117:9100"));
-    }
+    public void DriverPrintCheckPasses() => Assert.Equal(0, DriverPrint.Check());
 }

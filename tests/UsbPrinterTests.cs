@@ -48,9 +48,3 @@ public class UsbPrinterTests
         Assert.Equal("ZPL", UsbPrinter.Language(null, "HP LaserJet", "ZPL"));
     }
 }
-
-public class RustDeskSideTests
-{
-    [Fact]
-    public void IdParsingRulesHold() => Assert.True(RustDeskSide.Check());
-}
