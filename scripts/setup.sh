@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Installs what the build, the tests and the start need: Debian's Mono, libgdiplus, Xvfb,
-# poppler-utils and CUPS, and PowerShell 7 (NuGet's tool, in .tools/); starts CUPS with the label
-# printer's queue and builds the winspool stand-in. Sourced by test.sh and start.sh.
+# poppler-utils, openssl and CUPS, and PowerShell 7 (NuGet's tool, in .tools/); starts CUPS with the
+# label printer's queue, builds the winspool stand-in, and readies labels.example for the test-label
+# stand-in. Sourced by test.sh and start.sh.
 set -euo pipefail
 updated=
 # Installs the packages given that are missing; the flags given before them go to apt-get.
@@ -13,7 +14,7 @@ install() {
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${flags[@]}" "${need[@]}" >/dev/null
 }
 # Xvfb wants the fonts its recommended packages bring; CUPS needs none of its own.
-install mono-devel libgdiplus xvfb xauth poppler-utils
+install mono-devel libgdiplus xvfb xauth poppler-utils openssl
 install --no-install-recommends cups cups-client libcups2-dev gcc
 # CUPS stands in for the Windows spooler: a raw queue whose device is the printer stand-in.
 cups_up() { [[ "$(LC_ALL=C lpstat -r 2>/dev/null)" == *"is running"* ]]; }
@@ -26,6 +27,13 @@ gcc -shared -fPIC -O2 -o stubs/winspool/bin/libwinspool.drv.so stubs/winspool/wi
 # PrintManagement stand-in on PSModulePath.
 export LD_LIBRARY_PATH="$PWD/stubs/winspool/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export PSModulePath="$PWD/stubs/PowerShell"
+# The test-label stand-in answers https://labels.example/ on 127.0.0.1:443: a certificate for that
+# name (.tools/labels), trusted by Mono, and the name pointed at this machine.
+mkdir -p .tools/labels
+[ -f .tools/labels/cert.pem ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=labels.example \
+  -addext subjectAltName=DNS:labels.example -keyout .tools/labels/key.pem -out .tools/labels/cert.pem 2>/dev/null
+cert-sync --user .tools/labels/cert.pem >/dev/null
+grep -q '^127\.0\.0\.1 labels\.example$' /etc/hosts || echo '127.0.0.1 labels.example' >> /etc/hosts
 [ -x .tools/pwsh ] || dotnet tool install PowerShell --version 7.6.10 --tool-path .tools >/dev/null
 
 # Lays the host stand-ins where the program looks for them under Mono, in its working folder $1:

@@ -5,7 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 source scripts/setup.sh
 source scripts/netns.sh
-for p in stubs/Relay stubs/Printer examples/Technician tests; do dotnet build "$p" -v q -nologo; done
+for p in stubs/Relay stubs/Printer stubs/Labels examples/Technician tests; do dotnet build "$p" -v q -nologo; done
 lay_hosts tests/bin/Debug/net48
 xvfb-run -a dotnet test tests -nologo --no-build --filter "FullyQualifiedName!~NetScan"
 # The network scan runs only inside the namespaces made here, never on this machine's network.

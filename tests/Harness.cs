@@ -17,7 +17,7 @@ public sealed class Harness : IDisposable
     public static readonly string Root = FindRoot();
     readonly Process relay;
     readonly Control ui;
-    Process? printer;
+    Process? printer, labels;
     ClientForm? customer;
     RemoteSession? tech;
     /// <summary>The printer stand-in's folder: received.bin holds every byte it got, and the fonts it stored.</summary>
@@ -56,6 +56,16 @@ public sealed class Harness : IDisposable
             { UseShellExecute = false, RedirectStandardOutput = true })!;
         printer.BeginOutputReadLine();
         Until(() => Answers(9100), 30000);
+    }
+
+    /// <summary>Starts the test-label stand-in on 127.0.0.1:443 (labels.example, as scripts/setup.sh readies it).</summary>
+    public void EnsureLabels()
+    {
+        if (labels != null) return;
+        string tools = Path.Combine(Root, ".tools", "labels");
+        labels = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(Root, "stubs/Labels/bin/Debug/net10.0/Labels.dll")}\" "
+            + $"--cert \"{Path.Combine(tools, "cert.pem")}\" --key \"{Path.Combine(tools, "key.pem")}\"") { UseShellExecute = false })!;
+        Until(() => Answers(443), 30000);
     }
 
     static bool Answers(int port)
@@ -121,7 +131,7 @@ public sealed class Harness : IDisposable
 
     public void Dispose()
     {
-        foreach (var p in new[] { relay, printer })
+        foreach (var p in new[] { relay, printer, labels })
         {
             try { p?.Kill(); } catch (InvalidOperationException) { }
             p?.Dispose();

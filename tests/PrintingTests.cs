@@ -33,11 +33,11 @@ public class PrintingTests
         return path;
     }
 
-    async Task<string> PrintReachesThePrinter(string path)
+    async Task<string> PrintReachesThePrinter(string path, string arg = "path")
     {
         await h.Command("printer_command", "printer", Harness.Printer, "command", "!QS");
         int before = h.Received().Length;
-        string answer = await h.Command("print_file", "path", path, "printer", Queue);
+        string answer = await h.Command("print_file", arg, path, "printer", Queue);
         Harness.Until(() => h.Received().Length > before, 30000);
         return answer;
     }
@@ -49,6 +49,14 @@ public class PrintingTests
         using (var bmp = new Bitmap(120, 60)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
         Assert.Equal("sent 1 page(s) of label.png to " + Queue, await PrintReachesThePrinter(png));
         Assert.Equal("sent 2 page(s) of label-2.pdf to " + Queue, await PrintReachesThePrinter(Pdf(2)));
+    }
+
+    [Fact]
+    public async Task PrintFileByUrlPrintsATestLabelFromTheLabelServer()
+    {
+        h.EnsureLabels();
+        Assert.Equal("sent 1 page(s) of test-label-4x6.pdf to " + Queue,
+            await PrintReachesThePrinter(FilePrint.LabelUrl + "test-label-4x6.pdf", "url"));
     }
 
     [Fact]
