@@ -101,8 +101,9 @@ namespace PelreRio
             // network the PC is on.
             var reveal = new Button { Text = "Show saved password", FlatStyle = FlatStyle.Flat, ForeColor = Ink, BackColor = Color.White };
             reveal.FlatAppearance.BorderColor = ButtonLine;
-            // An invisible button serves as CancelButton, so Escape ends the dialog as Cancel.
-            var cancel = new Button { DialogResult = DialogResult.Cancel, Visible = false }; // Escape closes the dialog
+            // A zero-sized button that takes no tab stop serves as CancelButton, so Escape ends the
+            // dialog as Cancel (an invisible one is never clicked).
+            var cancel = new Button { DialogResult = DialogResult.Cancel, Size = Size.Empty, TabStop = false }; // Escape closes the dialog
             var send = new Button { Text = "Connect this printer", FlatStyle = FlatStyle.Flat, BackColor = Off, ForeColor = Color.White };
             send.FlatAppearance.BorderSize = 0;
 
