@@ -28,10 +28,12 @@ gcc -shared -fPIC -O2 -o stubs/winspool/bin/libwinspool.drv.so stubs/winspool/wi
 export LD_LIBRARY_PATH="$PWD/stubs/winspool/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export PSModulePath="$PWD/stubs/PowerShell"
 # The test-label stand-in answers https://labels.example/ on 127.0.0.1:443: a certificate for that
-# name (.tools/labels), trusted by Mono, and the name pointed at this machine.
+# name (.tools/labels), trusted by Mono, and the name pointed at this machine. Mono's store keys a
+# certificate by its subject and keeps the first of a subject, so each checkout's has an OU of its own.
 mkdir -p .tools/labels
-[ -f .tools/labels/cert.pem ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=labels.example \
-  -addext subjectAltName=DNS:labels.example -keyout .tools/labels/key.pem -out .tools/labels/cert.pem 2>/dev/null
+[ -f .tools/labels/cert.pem ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 \
+  -subj "/CN=labels.example/OU=$(openssl rand -hex 8)" -addext subjectAltName=DNS:labels.example \
+  -keyout .tools/labels/key.pem -out .tools/labels/cert.pem 2>/dev/null
 cert-sync --user .tools/labels/cert.pem >/dev/null
 grep -q '^127\.0\.0\.1 labels\.example$' /etc/hosts || echo '127.0.0.1 labels.example' >> /etc/hosts
 [ -x .tools/pwsh ] || dotnet tool install PowerShell --version 7.6.10 --tool-path .tools >/dev/null
