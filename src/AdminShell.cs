@@ -73,7 +73,7 @@ static class AdminShell
               }
               Remove-Item -LiteralPath $job -Force -ErrorAction SilentlyContinue
               $writer.Write($text); $writer.Flush()
-            } catch { } finally { $pipe.Dispose() }
+            } catch { try { $writer.Write('worker error: ' + $_); $writer.Flush() } catch { } } finally { $pipe.Dispose() }
           }
         } finally { Remove-Item -LiteralPath $jobs -Recurse -Force -ErrorAction SilentlyContinue }
 
@@ -192,7 +192,12 @@ static class AdminShell
         // The worker writes its answer and disposes the pipe, so end of stream marks the end of
         // the reply.
         if (!pipe.CopyToAsync(buf).Wait(125000))
-            throw new TimeoutException("the admin shell did not answer in 125 s");
+        {
+            // The worker took the script and is still on it, so it is ended, as RunPowerShell ends
+            // a script that runs too long, and the answer is text that Run does not retry.
+            try { worker!.Kill(entireProcessTree: true); } catch { }
+            return "timed out: the admin shell did not answer in 125 s";
+        }
         return utf8.GetString(buf.ToArray());
     }
 

@@ -344,14 +344,19 @@ internal static class CplBytes
         // Starting at the same time as start means the first "!QS" goes out only after 10 s of
         // waiting.
         var nextQs = DateTime.UtcNow;
+        // The replies as plain text for the ready match, since FormatReply turns a whole read with
+        // one control byte in it into hex.
+        var text = new System.Text.StringBuilder();
         // Elapsed time is checked only between reads, so a read that blocks can push the total
         // past 120 s.
         while ((DateTime.UtcNow - start).TotalSeconds < 120)
         {
-            replies.Append(FormatReply(read()));
+            var reply = read();
+            replies.Append(FormatReply(reply));
+            foreach (byte b in reply) text.Append((char)b);
             // PrinterReady is unanchored and is matched against every reply so far, not just the
             // latest read, so a ready token split across two reads still matches.
-            if (PrinterReady.IsMatch(replies.ToString()))
+            if (PrinterReady.IsMatch(text.ToString()))
                 return "Font " + font + " stored (" + data.Length + " bytes), printer ready after "
                     + (int)(DateTime.UtcNow - start).TotalSeconds
                     + " s. Print a self-test to confirm.";

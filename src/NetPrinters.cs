@@ -39,10 +39,10 @@ static class NetPrinters
         foreach (var raw in text.Split('\n'))
         {
             var parts = raw.Split('|');
-            // Parts past the third are ignored.
+            // A pipe inside who makes more parts: the language is the last one, who all between.
             if (parts.Length < 3) continue;
-            var lang = parts[2].Trim();
-            list.Add(new Found { Ip = parts[0].Trim(), Who = parts[1].Trim(),
+            var lang = parts[parts.Length - 1].Trim();
+            list.Add(new Found { Ip = parts[0].Trim(), Who = string.Join("|", parts, 1, parts.Length - 2).Trim(),
                 Lang = lang.Length == 0 || lang == "unknown language" ? null : lang });
         }
         return list;

@@ -288,7 +288,7 @@ internal sealed class RemoteSession : IDisposable
     async Task Receive(ClientWebSocket ws)
     {
         var buf = new byte[65536];
-        var builder = new StringBuilder();   // one WebSocket message can arrive in several reads
+        var builder = new MemoryStream();   // one WebSocket message can arrive in several reads, decoded whole
         var why = "socket state " + ws.State;   // carried into the reconnect notice below
         try
         {
@@ -297,9 +297,9 @@ internal sealed class RemoteSession : IDisposable
                 var r = await ws.ReceiveAsync(buf, cancel.Token);
                 if (r.MessageType == WebSocketMessageType.Close) { why = "closed by the worker " + r.CloseStatus + " " + r.CloseStatusDescription; break; }
                 Interlocked.Exchange(ref lastHeard, Environment.TickCount64);
-                builder.Append(Encoding.UTF8.GetString(buf, 0, r.Count));
+                builder.Write(buf, 0, r.Count);
                 if (!r.EndOfMessage) continue;
-                var text = builder.ToString(); builder.Clear();
+                var text = Encoding.UTF8.GetString(builder.ToArray()); builder.SetLength(0);
                 // The keep-alive answer is plain text, not JSON, and never reaches Deliver.
                 if (text == "pong") continue;   // keep-alive answer
                 JsonElement msg;
@@ -439,7 +439,8 @@ internal sealed class RemoteSession : IDisposable
         // Registered before sending, so a reply that arrives immediately still finds its waiter in
         // Deliver.
         lock (gate) pending[id] = wait;
-        await Send(new Dictionary<string, object?> { ["type"] = "command", ["id"] = id, ["op"] = op, ["args"] = args });
+        try { await Send(new Dictionary<string, object?> { ["type"] = "command", ["id"] = id, ["op"] = op, ["args"] = args }); }
+        catch { lock (gate) pending.Remove(id); throw; }
         try
         {
             var stop = StopToken;
