@@ -162,7 +162,7 @@ static class NetPrinters
             var wait = udp.ReceiveAsync();
             // Only one reply is read, waited on for 800 ms. Silence or an error gives an empty
             // list, which sends Identify on to the web page.
-            if (await Task.WhenAny((Task)wait, Task.Delay(800)) != wait || wait.IsFaulted) return new List<string>();
+            if (await Task.WhenAny(wait, Task.Delay(800)) != wait || wait.IsFaulted) return new List<string>();
             return SnmpStrings(wait.Result.Buffer);
         }
         catch { return new List<string>(); }
@@ -192,7 +192,7 @@ static class NetPrinters
             // One read of at most 512 bytes; a banner that arrives later or runs longer is cut
             // off.
             var reading = tcp.GetStream().ReadAsync(buf, 0, buf.Length);
-            if (await Task.WhenAny((Task)reading, Task.Delay(1500)) != reading || reading.IsFaulted) return null;
+            if (await Task.WhenAny(reading, Task.Delay(1500)) != reading || reading.IsFaulted) return null;
             var sb = new StringBuilder();
             for (int i = 0; i < reading.Result; i++)
             {

@@ -229,7 +229,7 @@ namespace PelreRio
                 // keeps a stale typed one.
                 if (!typing && selected >= 0) name.Text = nets[selected].Ssid;
                 layout(); paintLines(); paint();
-                (typing ? (Control)name : pass).Focus();
+                (typing ? name : pass).Focus();
             };
             // Editing the name drops what the reveal filled in, so a saved password is
             // not sent as saved for another network.
@@ -303,7 +303,7 @@ namespace PelreRio
             if (nets.Count > 0) { selected = 0; name.Text = nets[0].Ssid; } // the ready answer: nothing to type
             layout(); paintLines(); paint();
 
-            Shown += (s, e) => (typing ? (Control)name : pass).Focus();
+            Shown += (s, e) => (typing ? name : pass).Focus();
         }
 
         private void PaintRow(Graphics g, Panel row, int index, Color primary)
