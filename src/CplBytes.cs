@@ -186,13 +186,13 @@ internal static class CplBytes
             if (bytes[i] != expected[i]) return 1;
 
         // a CPL command gets exactly one terminating '\r'
-        var expr = ToWireBytes("!PRINT TESTLABEL", "CPL");
+        var testLabel = ToWireBytes("!PRINT TESTLABEL", "CPL");
         // 16 chars plus one '\r'. Index 15 is the final 'L', so no second '\r' was inserted.
-        if (expr.Length != 17 || expr[^1] != (byte)'\r') return 1;
-        if (expr[0] != (byte)'!' || expr[15] != (byte)'L') return 1;
+        if (testLabel.Length != 17 || testLabel[^1] != (byte)'\r') return 1;
+        if (testLabel[0] != (byte)'!' || testLabel[15] != (byte)'L') return 1;
 
-        var exprCon = ToWireBytes("!PRINT TESTLABEL\r", "CPL");
-        if (exprCon.Length != 17 || exprCon[^1] != (byte)'\r') return 1;
+        var testLabelCr = ToWireBytes("!PRINT TESTLABEL\r", "CPL");
+        if (testLabelCr.Length != 17 || testLabelCr[^1] != (byte)'\r') return 1;
 
         if (WaitsForReply("!PRINT TESTLABEL")) return 1;
         if (!WaitsForReply("!SHOW MODELNUMBER")) return 1;

@@ -39,10 +39,10 @@ static class DriverPrint
         if (port == null) return null;
         // PowerShell treats straight and curly single quotes alike. Removing them keeps the value
         // inside the quoted literals below.
-        var list = port.Replace("'", "").Replace("\u2018", "").Replace("\u2019", "")
+        var unquoted = port.Replace("'", "").Replace("\u2018", "").Replace("\u2019", "")
                        .Replace("\u201A", "").Replace("\u201B", "");
         var r = AiTools.RunPowerShell(
-              "$ports = @('" + list + "') + @(Get-PrinterPort | Where-Object PrinterHostAddress -eq '" + list + "' | ForEach-Object Name)\r\n"
+              "$ports = @('" + unquoted + "') + @(Get-PrinterPort | Where-Object PrinterHostAddress -eq '" + unquoted + "' | ForEach-Object Name)\r\n"
             + "Get-Printer | Where-Object { $ports -contains $_.PortName } | Sort-Object { $_.DriverName -like 'Generic*' } | "
             + "Select-Object -First 1 -ExpandProperty Name", false)
             .Replace("\r", "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);

@@ -142,12 +142,12 @@ static class NetPrinters
         // null.
         var lang = UsbPrinter.Language(id, text, null);
         if (lang != null || !Regex.IsMatch(text, @"(?i)\bZebra\b|\bZTC\b|\bZDesigner\b|\bEltron\b")) return lang;
-        var say = text.ToUpperInvariant();
-        if (say.Contains("ZPL")) return "ZPL";
-        if (say.Contains("EPL")) return "EPL";
+        var upper = text.ToUpperInvariant();
+        if (upper.Contains("ZPL")) return "ZPL";
+        if (upper.Contains("EPL")) return "EPL";
         // The lookahead excludes a model number followed by -Z, and upper-casing makes -z count
         // too. "LP 2844" gives EPL; "TLP 2844-Z" gives ZPL.
-        if (!Regex.IsMatch(say, @"(2443|2824|2844)(?!-Z)")) return "ZPL";
+        if (!Regex.IsMatch(upper, @"(2443|2824|2844)(?!-Z)")) return "ZPL";
         return "EPL";
     }
 

@@ -525,14 +525,14 @@ internal sealed class RemoteSession : IDisposable
                 var first = await Task.WhenAny(answer.Task, ceiling, road[0].Task);
                 // JudgeWait returns 0 to read the answer, 1 to resend after the road returns, and
                 // 2 to give up.
-                var up = JudgeWait(ReferenceEquals(first, answer.Task), ReferenceEquals(first, road[0].Task), ReferenceEquals(first, ceiling), sends);
-                if (up == 0)
+                var next = JudgeWait(ReferenceEquals(first, answer.Task), ReferenceEquals(first, road[0].Task), ReferenceEquals(first, ceiling), sends);
+                if (next == 0)
                 {
                     var result = answer.Task.Result;
                     // A verdict without "outcome" is treated as no verdict.
                     return result.TryGetProperty("outcome", out _) ? result : null;
                 }
-                if (up == 2) { lock (gate) pending.Remove(id); return null; }
+                if (next == 2) { lock (gate) pending.Remove(id); return null; }
                 // The road dropped. Wait for it to come BACK, but no longer
                 // than the ceiling, then send once more.
                 Task back;

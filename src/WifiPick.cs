@@ -278,12 +278,12 @@ namespace PelreRio
                 // A for loop shares one i across iterations, so each row's click handler needs its
                 // own copy.
                 int n = i;
-                var n2 = nets[n];
+                var net = nets[n];
                 // Rows are 44 high on a 52 px pitch, so four fill the 200 px list and a fifth
                 // brings the scroll bar. The 548 width leaves room for it inside 576.
                 var row = new Panel { Bounds = new Rectangle(0, i * 52, 548, 44), Cursor = Cursors.Hand, BackColor = Color.White };
-                var ssid = new Label { Text = n2.Ssid, Font = nameFont, ForeColor = Ink, BackColor = Color.Transparent, Bounds = new Rectangle(12, 0, 280, 44), TextAlign = ContentAlignment.MiddleLeft, Cursor = Cursors.Hand };
-                var note = new Label { Text = n2.Note ?? "", ForeColor = Muted, BackColor = Color.Transparent, Bounds = new Rectangle(292, 0, 244, 44), TextAlign = ContentAlignment.MiddleRight, Cursor = Cursors.Hand };
+                var ssid = new Label { Text = net.Ssid, Font = nameFont, ForeColor = Ink, BackColor = Color.Transparent, Bounds = new Rectangle(12, 0, 280, 44), TextAlign = ContentAlignment.MiddleLeft, Cursor = Cursors.Hand };
+                var note = new Label { Text = net.Note ?? "", ForeColor = Muted, BackColor = Color.Transparent, Bounds = new Rectangle(292, 0, 244, 44), TextAlign = ContentAlignment.MiddleRight, Cursor = Cursors.Hand };
                 EventHandler click = (s, e) => choose(n);
                 row.Click += click; ssid.Click += click; note.Click += click;
                 row.Paint += (s, e) => PaintRow(e.Graphics, row, n, primary);
