@@ -32,7 +32,7 @@ static class FilePrint
     public static async Task<string> PrintUrl(string url, string printer)
     {
         if (!IsLabelUrl(url)) return "not printed: print_file only downloads test labels from "
-                                   + "https://labels.example/test-labels/";
+                                   + LabelUrl;
         var dir = Path.Combine(Path.GetTempPath(), "ai-technician", "test-labels");
         Directory.CreateDirectory(dir);
         // The remainder passed IsLabelUrl, so it is a single file name and the file lands inside
